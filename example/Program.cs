@@ -20,10 +20,7 @@ public static class Program
         Engine.Frame();
         output.WriteLine("scene loading; commands: wait S, click NAME, drag NAME X Y S, show");
         for (string line; (line = input.ReadLine()) != null;)
-        {
-            try { output.WriteLine(Command(line.Split(' ', StringSplitOptions.RemoveEmptyEntries))); }
-            catch (FormatException) { output.WriteLine("not a number in: " + line); }
-        }
+            output.WriteLine(Command(line));
     }
 
     // The phone's screen, and the table of scene builders that SceneManager loads from.
@@ -35,6 +32,12 @@ public static class Program
         SceneManager.builders["main"] = MainScene;
         SceneManager.builders["shop"] = ShopScene;
         SceneManager.builders["inform"] = InformScene;
+    }
+
+    public static string Command(string line)
+    {
+        try { return Command(line.Split(' ', StringSplitOptions.RemoveEmptyEntries)); }
+        catch (FormatException) { return "not a number in: " + line; }
     }
 
     static string Command(string[] words)

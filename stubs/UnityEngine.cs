@@ -323,7 +323,7 @@ namespace UnityEngine
     public static class Engine
     {
         public const float frame = 0.02f;
-        public static double time;
+        internal static double time;
         public static readonly List<GameObject> scene = new List<GameObject>();
         internal static readonly List<GameObject> doomed = new List<GameObject>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
