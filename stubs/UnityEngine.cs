@@ -132,21 +132,17 @@ namespace UnityEngine
             set { up?.children.Remove(this); up = value; value?.children.Add(this); }
         }
 
+        // Set on objects without a parent only, as the game does.
         public Vector3 position
         {
             get => up == null ? localPosition : up.position + up.rotation * Scaled(localPosition, up.localScale.x, up.localScale.y);
-            set
-            {
-                if (up == null) { localPosition = value; return; }
-                var turned = Quaternion.Euler(0, 0, -up.rotation.angle) * (value - up.position);
-                localPosition = Scaled(turned, 1 / up.localScale.x, 1 / up.localScale.y);
-            }
+            set => localPosition = value;
         }
 
         public Quaternion rotation
         {
             get => up == null ? localRotation : up.rotation * localRotation;
-            set => localRotation = up == null ? value : Quaternion.Euler(0, 0, -up.rotation.angle) * value;
+            set => localRotation = value;
         }
 
         static Vector3 Scaled(Vector3 v, float x, float y) => new Vector3(v.x * x, v.y * y, v.z);
